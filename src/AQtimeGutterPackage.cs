@@ -22,26 +22,26 @@ namespace AQtimeGutter
     public class AQtimeGutterPackage: Microsoft.VisualStudio.Shell.Package
     {
         // Context menu id 593 which is standard AQtime context menu of Delphi/C++ editor gutter
-        internal const int IDM_AQTIME_CTX_EDITORGUTTER = 593;
+        internal const int menuAQtimeGutterContext = 593;
 
         // Context menu commands defined in the .vsct file.
-        internal const uint icmdGutterSetDefault = 0x1010;
-        internal const uint icmdGutterRestoreDefault = 0x1011;
-        internal const uint icmdGutterCustomizer = 0x1012;
-        internal const uint icmdGutterShowHide = 0x1013;
-        internal const uint icmdGutterFormatColumns = 0x1014;
+        internal const uint cmdAQtimeGutter_ConfigureView = 0x1010;
+        internal const uint cmdAQtimeGutter_RevertToDefaultView = 0x1011;
+        internal const uint cmdAQtimeGutter_ChooseFields = 0x1012;
+        internal const uint cmdAQtimeGutter_CloseView = 0x1013;
+        internal const uint cmdAQtimeGutter_FormatColumns = 0x1014;
 
         // Tools.AQtime command group; defined in "AQtimeVSPackage.vsct"
 
         /// <summary>
         /// Command ID of "View Sync Report" command.
         /// </summary>
-        internal const uint icmdEditSyncReport = 0x2002;
+        internal const uint cmdAQtimeGutter_ChangeCurrentDataObject = 0x2002;
 
         /// <summary>
         /// Command ID of "View Routine Summary" command.
         /// </summary>
-        internal const uint icmdEditRoutineSummary = 0x2003;
+        internal const uint cmdAQtimeGutter_ShowRoutineSummary = 0x2003;
 
         /// <summary>
         /// GUID of the "Tools.AQtime" command group which is defined in the file "AQtimeVSPackage.vsct".

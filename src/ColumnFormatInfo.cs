@@ -11,6 +11,18 @@ using System.Xml;
 namespace AQtimeGutter
 {
     /// <summary>
+    /// How a result column shows its values; the number is what the saved layout stores.
+    /// </summary>
+    enum DisplayKind
+    {
+        Normal,
+        Percent,
+        Both,
+        Bar,
+        Color
+    }
+
+    /// <summary>
     /// Display settings for one result column; it builds the WPF cell templates from them as XAML
     /// text.
     /// </summary>

@@ -61,7 +61,7 @@ namespace AQtimeGutter
                             prgCmds[0].cmdf = flags;
                             break;
                         default:
-                            return (int)(VSConstants.OLECMDERR_E_NOTSUPPORTED);
+                            return (int)(Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED);
                     }
                 }
                 else
@@ -92,7 +92,7 @@ namespace AQtimeGutter
                 IntPtr pvaOut)
             {
                 // When there is no next handler, a foreign group returns UNKNOWNGROUP.
-                int result = (int)VSConstants.OLECMDERR_E_UNKNOWNGROUP;
+                int result = (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_UNKNOWNGROUP;
 
                 if (pguidCmdGroup == AQtimeGutterPackage.guidAQtimeVSCmdSet)
                 {
@@ -117,7 +117,7 @@ namespace AQtimeGutter
                             _gutterView.ChangeCurrentDataObject(line);
                             break;
                         default:
-                            return (int)(VSConstants.OLECMDERR_E_NOTSUPPORTED);
+                            return (int)(Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED);
                     }
 
 
@@ -924,7 +924,7 @@ namespace AQtimeGutter
                         }
                         break;
                     default:
-                        result = (int)(VSConstants.OLECMDERR_E_NOTSUPPORTED);
+                        result = (int)(Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED);
                         break;
                 }
             }
@@ -946,7 +946,7 @@ namespace AQtimeGutter
             IntPtr pvaIn,
             IntPtr pvaOut)
         {
-            int result = (int)(VSConstants.OLECMDERR_E_UNKNOWNGROUP);
+            int result = (int)(Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_UNKNOWNGROUP);
 
             if (pguidCmdGroup == AQtimeGutterPackage.guidAQtimeVSCmdSet)
             {
@@ -1007,7 +1007,7 @@ namespace AQtimeGutter
                         SaveView();
                         break;
                     default:
-                        result = (int)(VSConstants.OLECMDERR_E_NOTSUPPORTED);
+                        result = (int)(Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED);
                         break;
                 }
             }

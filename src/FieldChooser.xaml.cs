@@ -52,6 +52,16 @@ namespace AQtimeGutter
         }
 
         /// <summary>
+        /// Shows or hides the check box's column; a column is hidden as LoadView hides one, so
+        /// SaveView stores it as not visible.
+        /// </summary>
+        private void OnColumnCheckBoxClick(object sender, RoutedEventArgs e)
+        {
+            var checkBox = (CheckBox)sender;
+            ((DataGridColumn)checkBox.DataContext).Visibility = checkBox.IsChecked == true ? Visibility.Visible : Visibility.Hidden;
+        }
+
+        /// <summary>
         /// The Win32 handle exists only after base.Show, so the style has to be replaced after that
         /// call; this hides Window.Show, so a call through a Window reference skips it.
         /// </summary>
