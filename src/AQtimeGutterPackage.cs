@@ -240,4 +240,21 @@ namespace AQtimeGutter
         }
         #endregion
     }
+
+    /// <summary>
+    /// Creates the profiler's margin on the left of each code document's editor; the service
+    /// finds it there by GutterMargin.MarginName.
+    /// </summary>
+    [Export(typeof(IWpfTextViewMarginProvider))]
+    [Name(GutterMargin.MarginName)]
+    [MarginContainer(PredefinedMarginNames.Left)]
+    [ContentType("code")]
+    [TextViewRole(PredefinedTextViewRoles.Document)]
+    internal sealed class GutterMarginProvider : IWpfTextViewMarginProvider
+    {
+        public IWpfTextViewMargin CreateMargin(IWpfTextViewHost textViewHost, IWpfTextViewMargin containerMargin)
+        {
+            return new GutterMargin(textViewHost);
+        }
+    }
 }
