@@ -68,6 +68,7 @@ namespace AQtimeGutter
                 if (_backColor != value)
                 {
                     _backColor = value;
+                    DefaultBackColor = false;
                     this.RaiseEvent("BackColor");
                 }
             }
@@ -80,6 +81,7 @@ namespace AQtimeGutter
                 if (_fontColor != value)
                 {
                     _fontColor = value;
+                    DefaultFontColor = false;
                     this.RaiseEvent("FontColor");
                 }
             }
@@ -116,6 +118,7 @@ namespace AQtimeGutter
                 if (_barColor != value)
                 {
                     _barColor = value;
+                    DefaultBarColor = false;
                     this.RaiseEvent("BarColor");
                 }
             }
@@ -140,6 +143,7 @@ namespace AQtimeGutter
                 if (_zeroColor != value)
                 {
                     _zeroColor = value;
+                    DefaultColorModeColors = false;
                     this.RaiseEvent("ZeroColor");
                 }
             }
@@ -152,6 +156,7 @@ namespace AQtimeGutter
                 if (_maxColor != value)
                 {
                     _maxColor = value;
+                    DefaultColorModeColors = false;
                     this.RaiseEvent("MaxColor");
                 }
             }

@@ -242,6 +242,26 @@ namespace AQtimeGutter
         }
 
         /// <summary>
+        /// Handles the `Checked` event on the display kind radio buttons: the selected column
+        /// takes the kind of the checked one.
+        /// </summary>
+        private void _displayFormatRadio_Checked(object sender, RoutedEventArgs e)
+        {
+            var columnInfo = ((FrameworkElement)sender).DataContext as ColumnInfo;
+            if (columnInfo == null)
+                return;
+
+            if (sender == _valueDisplayFormatRadio)
+                columnInfo.Format.DisplayFormat = DisplayKind.Normal;
+            else if (sender == _percentDisplayFormatRadio)
+                columnInfo.Format.DisplayFormat = DisplayKind.Percent;
+            else if (sender == _barDisplayFormatRadio)
+                columnInfo.Format.DisplayFormat = DisplayKind.Bar;
+            else
+                columnInfo.Format.DisplayFormat = DisplayKind.Color;
+        }
+
+        /// <summary>
         /// Handles the `Click` event on the OK button.
         /// </summary>
         private void _okButton_Click(object sender, RoutedEventArgs e)
