@@ -339,7 +339,7 @@ namespace AQtimeGutter
       {
         if (view != null)
         {
-          view.LoadView();
+          view.OnDataProviderChanged(true);
         }
       }
     }

@@ -999,7 +999,7 @@ namespace AQtimeGutter
 
                         break;
                     case AQtimeGutterPackage.cmdAQtimeGutter_RevertToDefaultView:
-                        LoadView();
+                        OnDataProviderChanged(true);
                         break;
                     // The Configure View command saves the current layout, and Revert to Default
                     // View reloads the saved one.
