@@ -167,8 +167,10 @@ namespace AQtimeGutter
             object objectHost;
             Guid hostGuid = Microsoft.VisualStudio.Editor.DefGuidList.guidIWpfTextViewHost;
             vsUserData.GetData(ref hostGuid, out objectHost);
-            // The cast throws when the view has no WPF host attached.
+            // A view with no WPF host attached has no margin either.
             var host = (IWpfTextViewHost)objectHost;
+            if (host == null)
+                return null;
             ITextViewMargin margin = host.GetTextViewMargin(GutterMargin.MarginName);
             return margin as GutterMargin;
         }
@@ -223,8 +225,11 @@ namespace AQtimeGutter
                 IVsTextView textView;
                 codeWindow.GetPrimaryView(out textView);
 
-                // The result is not checked for null, so a view without this margin throws here.
+                // A code window without a primary view, or a view without this margin, has no
+                // place for a gutter.
                 GutterMargin margin = FindMargin(textView);
+                if (margin == null)
+                    throw new InvalidOperationException("The code window has no gutter margin.");
                 // Only one gutter per margin is allowed.
                 if (margin.GutterView != null)
                     throw new InvalidOperationException("Attempt to create a gutter when it already exists.");

@@ -117,13 +117,15 @@ namespace AQtimeGutter
             // Unknown color; try to interpret it as `#aarrggbb` string
             if (str.Length < 7)
                 return null;
-            // The first character is dropped without checking that it is '#'. A string of 7 or 8
-            // characters leaves 6 or 7 hex digits, so its top byte, the alpha, comes out as 0.
+            // The first character is dropped without checking that it is '#'. Six hex digits
+            // (`#rrggbb`) carry no alpha and give an opaque colour.
             str = str.Substring(1);
             uint val;
             // Hex text that does not parse, or is longer than eight digits, makes the result null.
             if (UInt32.TryParse(str, System.Globalization.NumberStyles.HexNumber, null, out val))
             {
+                if (str.Length == 6)
+                    val |= 0xFF000000;
                 return Color.FromArgb(
                     ((byte)((val & 0xFF000000)>>24)),
                     ((byte)((val & 0x00FF0000) >> 16)),

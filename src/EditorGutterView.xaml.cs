@@ -326,6 +326,8 @@ namespace AQtimeGutter
             }
 
             _wpfTextView.LayoutChanged -= TextView_LayoutChanged;
+            // A pending hint must not reach the disposed view.
+            _hintTimer.Dispose();
 
             if (_editorCommandsHandler != null)
             {
@@ -1204,9 +1206,8 @@ namespace AQtimeGutter
                     if (theGridColumn != null)
                     {
                         // Stored visibility maps to Visible or Hidden, never Collapsed; when the
-                        // option is missing, the fallback is true only if the column is currently
-                        // Collapsed.
-                        theGridColumn.Visibility = columnOptionsProps.GetBoolean(SVisible_OptionName, theGridColumn.Visibility == Visibility.Collapsed)
+                        // option is missing, a visible column stays visible.
+                        theGridColumn.Visibility = columnOptionsProps.GetBoolean(SVisible_OptionName, theGridColumn.Visibility == Visibility.Visible)
                             ? Visibility.Visible : Visibility.Hidden;
                         theGridColumn.DisplayIndex = columnOptionsProps.GetInteger(SColIndex_OptionName, theGridColumn.DisplayIndex);
                         // The saved pixel width is restored as a star weight, so widths act as

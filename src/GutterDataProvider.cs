@@ -99,7 +99,13 @@ namespace AQtimeGutter
 										// transparency set by MakeTransparent when the image
 										// becomes a WPF bitmap.
 										var dr2 = dr.Clone(new System.Drawing.Rectangle(0, 0, dr.Width, dr.Height), System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-										resBitmap = Imaging.CreateBitmapSourceFromHBitmap(dr2.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+										// The WPF bitmap holds a copy, so the GDI bitmap and both
+										// drawing bitmaps are released at once.
+										IntPtr hBitmap = dr2.GetHbitmap();
+										resBitmap = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+										DeleteObject(hBitmap);
+										dr2.Dispose();
+										dr.Dispose();
 
 										_owner._bitmapsCache[pnt] = resBitmap;
 									}
@@ -111,7 +117,7 @@ namespace AQtimeGutter
 
 					if (percent)
 					{
-						if (Routine == null)
+						if (Routine == null || Routine[colIndex] == null)
 							return null;
 
 						// Percent is the line value over its routine's total. A line value of 5 in
@@ -157,6 +163,9 @@ namespace AQtimeGutter
 					if (_totals[columnIndex] == null)
 					{
 						var routine = _owner.GetRoutineByCommentsRowIndex(CommentsProviderRowIndex);
+						// Without a routine symbol there is no total.
+						if (routine == null)
+							return null;
 						int retCount;
 						routine.GetLines(0, out retCount, 0);
 						IntPtr intPtr = Marshal.AllocHGlobal(4 * retCount);
@@ -173,8 +182,10 @@ namespace AQtimeGutter
 								// GetLines returns 1-based line numbers, while OriginalSourceLine
 								// is 0-based.
 								var li = _owner.GetLineInfoByOriginalSourceLine(srcFileLine - 1);
-								var v = li[columnIndex, false];
-								_totals[columnIndex] += (double)v;
+								// A line with no provider row, or not found at all, adds nothing.
+								var v = li == null ? null : li[columnIndex, false];
+								if (v != null)
+									_totals[columnIndex] += (double)v;
 								pos = pos + 4;
 							}
 						} 
@@ -193,6 +204,9 @@ namespace AQtimeGutter
 		private List<LineInfo> _removedLines = new List<LineInfo>();
 		private RoutineInfo[] _routines;
 		Dictionary<IntPtr, BitmapSource> _bitmapsCache = new Dictionary<IntPtr, BitmapSource>();
+
+		[DllImport("gdi32")]
+		static extern bool DeleteObject(IntPtr hObject);
 
 		public GutterDataProvider(ComPointer<IaqBaseManager> baseManager)
 		{
@@ -455,7 +469,7 @@ namespace AQtimeGutter
 		LineInfo GetLineInfoByOriginalSourceLine(int origSrcLine)
 		{
 			// Fast path for when no edit has shifted this line away from its original index.
-			if (_linesMap[origSrcLine].OriginalSourceLine == origSrcLine)
+			if (origSrcLine < _linesMap.Count && _linesMap[origSrcLine].OriginalSourceLine == origSrcLine)
 			{
 				return _linesMap[origSrcLine];
 			}

@@ -143,7 +143,7 @@ namespace AQtimeGutter
             get { return this.IsVisible; }
             set
             {
-                if (Visible != value)
+                if ((this.Visibility == System.Windows.Visibility.Visible) != value)
                 {
                     if (value)
                         this.Visibility = System.Windows.Visibility.Visible;
