@@ -604,7 +604,7 @@ namespace AQtimeGutter
             // swatch through the trigger, and other invalid values show the zero colour by
             // fallback.
             tmplt = string.Format(CultureInfo.InvariantCulture, @"
-<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:code='clr-namespace:AQtimeGutterHost'>
+<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:code='clr-namespace:AQtimeGutter'>
     <Border Background='{1}' x:Name='CellBack'>
         <Border x:Name='ColorBox' HorizontalAlignment='{2}' Width='{{Binding ElementName=CellBack,Path=ActualHeight}}' VerticalAlignment='Stretch'>
             <Border.Background>

@@ -292,10 +292,10 @@ namespace AQtimeGutter
 
                             // The messenger obtained from the base manager is wrapped and released
                             // right after use, so no reference is held once the error is shown.
-                            var messager = new ComPointer<IaqMessenger>(
+                            var messenger = new ComPointer<IaqMessenger>(
                                 _baseManager.Intf.get_Managers(typeof(IaqMessenger).GUID) as IaqMessenger);
-                            messager.Intf.ShowSevereError(message, 0, "0");
-                            messager.Release();
+                            messenger.Intf.ShowSevereError(message, 0, "0");
+                            messenger.Release();
 
                             // Returning without setting DialogResult keeps the dialog open, so the
                             // user can correct the string.

@@ -228,8 +228,8 @@ namespace AQtimeGutter
 			if (String.IsNullOrEmpty(moniker))
 				return null;
 
-			var ssm = (_baseManager.Intf.get_Managers(typeof(IaqDbgSymbolManager).GUID) as IaqDbgSymbolManager);
-			var symbol = ssm.GetSymbolByMoniker(moniker);
+			var symbolManager = (_baseManager.Intf.get_Managers(typeof(IaqDbgSymbolManager).GUID) as IaqDbgSymbolManager);
+			var symbol = symbolManager.GetSymbolByMoniker(moniker);
 			return symbol as IaqDbgRoutine;
 		}
 
@@ -512,8 +512,8 @@ namespace AQtimeGutter
 				return null;
 			}
 
-			var ssm = (_baseManager.Intf.get_Managers(typeof(IaqDbgSymbolManager).GUID) as IaqDbgSymbolManager);
-			var symbol = ssm.GetSymbolByMoniker(moniker);
+			var symbolManager = (_baseManager.Intf.get_Managers(typeof(IaqDbgSymbolManager).GUID) as IaqDbgSymbolManager);
+			var symbol = symbolManager.GetSymbolByMoniker(moniker);
 			var routine = symbol as IaqDbgRoutine;
 			if (routine == null)
 			{
@@ -522,7 +522,7 @@ namespace AQtimeGutter
 			}
 			
 			Marshal.ReleaseComObject(symbol);
-			Marshal.ReleaseComObject(ssm);
+			Marshal.ReleaseComObject(symbolManager);
 
 			return bo;
 		}

@@ -4,7 +4,7 @@ using System.Collections.Specialized;
 
 namespace AQtimeGutter
 {
-    // Gathers all the child elements of registersDataProvidr that lay within viewport
+    // Gathers all the lines of the data provider that lie within the viewport
     internal class GutterDataProviderAdapter : ObservableCollection<GutterDataProvider.LineInfo>
     {
         private IWpfTextView _wpfTextView;

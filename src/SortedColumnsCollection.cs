@@ -11,13 +11,13 @@ namespace AQtimeGutter
     /// </summary>
     class SortedColumnsCollection : ObservableCollection<DataGridColumn>
     {
-        ObservableCollection<DataGridColumn> _uc;
+        ObservableCollection<DataGridColumn> _underlyingCollection;
 
         public SortedColumnsCollection(ObservableCollection<DataGridColumn> underlyingCollection)
         {
-            _uc = underlyingCollection;
+            _underlyingCollection = underlyingCollection;
             OnUnderlyingCollectionChanged();
-            _uc.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(OnUnderlyingCollectionChanged);
+            _underlyingCollection.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(OnUnderlyingCollectionChanged);
         }
         private void OnUnderlyingCollectionChanged(Object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
@@ -25,8 +25,8 @@ namespace AQtimeGutter
         }
         private void OnUnderlyingCollectionChanged()
         {
-            var items = new DataGridColumn[_uc.Count];
-            _uc.CopyTo(items, 0);
+            var items = new DataGridColumn[_underlyingCollection.Count];
+            _underlyingCollection.CopyTo(items, 0);
             // Headers are compared as strings, ignoring case; a null header sorts before any
             // non-null one.
             Array.Sort(items, (DataGridColumn item1, DataGridColumn item2) =>
