@@ -491,11 +491,10 @@ namespace AQtimeGutter
 
         private string GetNormalTemplateText(string bindingPath, double fontSize)
         {
-            string tmplt;
             // Doubled braces escape string.Format so that a literal markup extension reaches the
             // XAML. The invariant culture keeps the font size written with a dot as the decimal
             // separator.
-            tmplt = string.Format(CultureInfo.InvariantCulture, @"
+            return string.Format(CultureInfo.InvariantCulture, @"
 <DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:code='clr-namespace:AQtimeGutter' xmlns:sys='clr-namespace:System;assembly=mscorlib'>
 <Grid Background='{0}'>
     <TextBlock Foreground='{1}' HorizontalAlignment='{3}' FontSize='{4}'>
@@ -517,13 +516,11 @@ namespace AQtimeGutter
                 Enum.GetName(typeof(HorizontalAlignment), Alignment),
                 fontSize,
                 (int)_columnType, _valueFormatString);
-            return tmplt;
         }
 
         private string GetImageTemplateText(string bindingPath)
         {
-            string tmplt;
-            tmplt = string.Format(CultureInfo.InvariantCulture, @"
+            return string.Format(CultureInfo.InvariantCulture, @"
 <DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:code='clr-namespace:AQtimeGutter' xmlns:sys='clr-namespace:System;assembly=mscorlib'>
 <Grid Background='{0}'>
     <Image HorizontalAlignment='{2}'>
@@ -535,15 +532,13 @@ namespace AQtimeGutter
 </DataTemplate>
             ",
                 ColorToString(RealBackColor), bindingPath, Enum.GetName(typeof(HorizontalAlignment), Alignment));
-            return tmplt;
         }
 
         private string GetPercentTemplateText(string bindingPath, double fontSize)
         {
-            string tmplt;
             // This matches the normal template except that the bound path is the percent path and
             // the percent formatter and percent format string are used.
-            tmplt = string.Format(CultureInfo.InvariantCulture, @"
+            return string.Format(CultureInfo.InvariantCulture, @"
 <DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:code='clr-namespace:AQtimeGutter' xmlns:sys='clr-namespace:System;assembly=mscorlib'>
 <Grid Background='{0}'>
     <TextBlock Foreground='{1}' HorizontalAlignment='{3}' FontSize='{4}'>
@@ -566,15 +561,13 @@ namespace AQtimeGutter
                 fontSize,
                 (int)_columnType,
                 _percentFormatString);
-            return tmplt;
         }
 
         private string GetBarTemplateText(string bindingPath)
         {
-            string tmplt;
             // The bar covers 0 to 100 and reads the percent path; the null converter and the
             // fallback of 0 give an empty bar for missing values.
-            tmplt = string.Format(CultureInfo.InvariantCulture, @"
+            return string.Format(CultureInfo.InvariantCulture, @"
 <DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:code='clr-namespace:AQtimeGutter'>
     <ProgressBar Minimum='0' Maximum='100'>
         <ProgressBar.Value>
@@ -594,16 +587,14 @@ namespace AQtimeGutter
                 bindingPath,
                 RealBackColor, RealBarColor, RealFontColor,
                 Enum.GetName(typeof(HorizontalAlignment), Alignment));
-            return tmplt;
         }
 
         private string GetColorTemplateText(string bindingPath)
         {
-            string tmplt;
             // The square swatch takes its width from the cell height; a null value hides the
             // swatch through the trigger, and other invalid values show the zero colour by
             // fallback.
-            tmplt = string.Format(CultureInfo.InvariantCulture, @"
+            return string.Format(CultureInfo.InvariantCulture, @"
 <DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:code='clr-namespace:AQtimeGutter'>
     <Border Background='{1}' x:Name='CellBack'>
         <Border x:Name='ColorBox' HorizontalAlignment='{2}' Width='{{Binding ElementName=CellBack,Path=ActualHeight}}' VerticalAlignment='Stretch'>
@@ -641,7 +632,6 @@ namespace AQtimeGutter
                 bindingPath,
                 ColorToString(RealBackColor), Enum.GetName(typeof(HorizontalAlignment), Alignment),
                 ColorToString(RealZeroColor), ColorToString(RealMaxColor));
-            return tmplt;
         }
 
         public DataTemplate GetRoutineInfoCellTemplate()

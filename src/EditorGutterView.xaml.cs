@@ -599,11 +599,10 @@ namespace AQtimeGutter
                         // The browse object is only used to check that results exist; it is
                         // released right away, and the summary is looked up by the comments row.
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(browseObject);
-                        IaqBaseManager baseMgr = this._baseManager.Intf;
                         IaqSourceFileProvider dataProvider = _gutter.DataProvider.CommentsProvider;
                         IaqDataSchema schema = dataProvider.GetSchema();
                         IaqTableDataSchema tableSchema = schema as IaqTableDataSchema;
-                        NativeServices.ShowRoutineSummary(baseMgr, tableSchema, dataProvider, commentsRow);
+                        NativeServices.ShowRoutineSummary(_baseManager.Intf, tableSchema, dataProvider, commentsRow);
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(schema);
                         return;
                     }
@@ -611,7 +610,7 @@ namespace AQtimeGutter
             }
             // Reached whenever the line has no routine, no comments row or no browse object.
             IaqMessenger msg = _baseManager.Intf.get_Managers(typeof(IaqMessenger).GUID) as IaqMessenger;
-            msg.ShowInformation("There are no profiling results for this location.", 4060, "0");
+            msg.ShowInformation(GutterMessages.SNoResultsAtThisLocation, 4060, "0");
             System.Runtime.InteropServices.Marshal.ReleaseComObject(msg);
         }
 
@@ -636,7 +635,7 @@ namespace AQtimeGutter
             if (browseObject == null)
             {
                 IaqMessenger msg = _baseManager.Intf.get_Managers(typeof(IaqMessenger).GUID) as IaqMessenger;
-                msg.ShowInformation("There are no profiling results for this location.", 4060, "0");
+                msg.ShowInformation(GutterMessages.SNoResultsAtThisLocation, 4060, "0");
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(msg);
                 return;
             }
@@ -683,7 +682,7 @@ namespace AQtimeGutter
             Guid guidAQtimeVSGrp = AQtimeGutterPackage.guidAQtimeVSGrp;
             // Menu commands are routed to this view's own IOleCommandTarget, not to the editor
             // filter.
-            shell.ShowContextMenu(0, ref guidAQtimeVSGrp, AQtimeGutterPackage.menuAQtimeGutterContext, location, this as IOleCommandTarget);
+            shell.ShowContextMenu(0, ref guidAQtimeVSGrp, AQtimeGutterPackage.menuAQtimeGutterContext, location, this);
             _contextMenuPoint = null;
         }
 
@@ -922,7 +921,7 @@ namespace AQtimeGutter
                         // it then closes the window.
                         if ((_fieldChooser != null) && (_fieldChooser.IsVisible))
                         {
-                            flags |= (uint)(OLECMDF)OLECMDF.OLECMDF_LATCHED;
+                            flags |= (uint)OLECMDF.OLECMDF_LATCHED;
                         }
                         break;
                     default:
@@ -1212,7 +1211,7 @@ namespace AQtimeGutter
                         theGridColumn.DisplayIndex = columnOptionsProps.GetInteger(SColIndex_OptionName, theGridColumn.DisplayIndex);
                         // The saved pixel width is restored as a star weight, so widths act as
                         // proportions of the gutter, not as exact pixels.
-                        theGridColumn.Width = new DataGridLength(columnOptionsProps.GetInteger(SWidth_OptionName, (int)80), DataGridLengthUnitType.Star);
+                        theGridColumn.Width = new DataGridLength(columnOptionsProps.GetInteger(SWidth_OptionName, 80), DataGridLengthUnitType.Star);
 
                         // load column attributes
                         int alignOptionValue = columnOptionsProps.GetInteger(SAlignment_OptionName, 0);

@@ -56,7 +56,7 @@ namespace AQtimeGutter
 			{
 				get
 				{
-					if ((object)_owner == null)
+					if (_owner == null)
 						return null;
 
 					if (colIndex == _owner._routineInfoColumnIndex)

@@ -47,8 +47,7 @@ namespace AQtimeGutter
                 // by line number, not by view position.
                 var snapshotLine = viewLine.Start.GetContainingLine();
                 int lineNo = snapshotLine.LineNumber;
-                var lineInfo = _dataProvider[lineNo];
-                result[i] = lineInfo;
+                result[i] = _dataProvider[lineNo];
             }
 
             return result;
